@@ -1,0 +1,6 @@
+namespace AlsaLia
+{
+    public class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+    }
+}
