@@ -1,8 +1,8 @@
-using MercatorApi;
-using MercatorTunnel;
+using TorlevikApi;
+using TorlevikTunnel;
 using System;
 using System.Text;
-using static MercatorApi.Api;
+using static TorlevikApi.Api;
 
 namespace AlsaLia {
     public class Config {
@@ -64,7 +64,7 @@ namespace AlsaLia {
         public string dir {
             get {
                 // Add the subdir to the DefaultDirectory
-                return String.IsNullOrEmpty(Globals.config.subdir) ? MercatorTunnel.PlatformMaui.Api.DefaultDirectory : System.IO.Path.Combine(MercatorTunnel.PlatformMaui.Api.DefaultDirectory, Globals.config.subdir);
+                return String.IsNullOrEmpty(Globals.config.subdir) ? TorlevikTunnel.PlatformMaui.Api.DefaultDirectory : System.IO.Path.Combine(TorlevikTunnel.PlatformMaui.Api.DefaultDirectory, Globals.config.subdir);
             }
         }
 
@@ -85,9 +85,9 @@ namespace AlsaLia {
 
             Config cfg = new Config();
 
-            string fileName = System.IO.Path.Combine(MercatorTunnel.PlatformMaui.Api.DefaultDirectory, "MercatorPda.cfg");
+            string fileName = System.IO.Path.Combine(TorlevikTunnel.PlatformMaui.Api.DefaultDirectory, "TorlevikPda.cfg");
             if (!System.IO.File.Exists(fileName)) {
-                cfg.error = "File MercatorPda.cfg not found !";
+                cfg.error = "File TorlevikPda.cfg not found !";
             }
             else {
                 try {

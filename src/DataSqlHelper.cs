@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
-using MercatorApi;
-using static MercatorApi.Api;
+using TorlevikApi;
+using static TorlevikApi.Api;
 
 namespace AlsaLia {
 
@@ -28,13 +28,13 @@ namespace AlsaLia {
             bool ret = false;
             error = null;
             // Connection to SQL server
-            using (MercatorSqlConnection handler = new MercatorSqlConnection(Globals.config.connectionToSqlServer)) {
+            using (TorlevikSqlConnection handler = new TorlevikSqlConnection(Globals.config.connectionToSqlServer)) {
                 if (handler.Connection == null) {
                     error = "SQL connection : " + handler.LastError;
                     return true;
                 }            
                 List<TabbedPage1.MplaceForSearch> mpl = Api.Zselect<TabbedPage1.MplaceForSearch>(handler.Connection, "if exists(select * from MPLACE where m_id=@id_mplace) select cast(1 as bit) as mplace_exists else select cast(0 as bit) as mplace_exists"
-                            , new MercatorSqlParam[] { new MercatorSqlParam("@id_mplace", id_mplace, System.Data.SqlDbType.Char) });
+                            , new TorlevikSqlParam[] { new TorlevikSqlParam("@id_mplace", id_mplace, System.Data.SqlDbType.Char) });
                 if (mpl == null) {
                     error = Api.LastError;
                     return true;
@@ -52,7 +52,7 @@ namespace AlsaLia {
                     return (false, ex.Message);
                 }
                 RetZselecTypeAsync<TabbedPage1.MplaceForSearch> ret = await Api.ZselectAsync<TabbedPage1.MplaceForSearch>(conn, "if exists(select * from MPLACE where m_id=@id_mplace) select cast(1 as bit) as mplace_exists else select cast(0 as bit) as mplace_exists"
-                            , new MercatorSqlParam[] { new MercatorSqlParam("@id_mplace", id_mplace, System.Data.SqlDbType.Char) });
+                            , new TorlevikSqlParam[] { new TorlevikSqlParam("@id_mplace", id_mplace, System.Data.SqlDbType.Char) });
                 return ret.Result == null ? (true, ret.Error) : (ret.Result[0].mplace_exists, null);
             }
         }
@@ -70,19 +70,19 @@ namespace AlsaLia {
             }
         }
 
-        internal static List<TabbedPage1.StockForSearch> SelectInstock(string reqSql, out string error, out bool promptForSqlLite) {
+        internal static List<TabbedPage1.StockForSearch> SelectInstock(string reqSql, TorlevikSqlParam[] sqlParams, out string error, out bool promptForSqlLite) {
             error = null;
             List<TabbedPage1.StockForSearch> instocks = null;
             promptForSqlLite = false;
             bool end = false;
             // Connection to SQL server
-            using (MercatorSqlConnection handler = new MercatorSqlConnection(Globals.config.connectionToSqlServer)) {
+            using (TorlevikSqlConnection handler = new TorlevikSqlConnection(Globals.config.connectionToSqlServer)) {
                 if (handler.Connection == null) {
                     error = "SQL connection : " + handler.LastError;
                     end = true;
                 }
                 if (!end) {
-                    instocks = Api.Zselect<TabbedPage1.StockForSearch>(handler.Connection, reqSql);
+                    instocks = Api.Zselect<TabbedPage1.StockForSearch>(handler.Connection, reqSql, sqlParams);
                     if (instocks == null) {
                         error = Api.LastError;
                     }

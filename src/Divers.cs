@@ -15,7 +15,7 @@ namespace AlsaLia
         // transformation du format des quantités
         internal static string transformQ(decimal q)
         {
-            return q.ToString("#######0" + (Globals.N_DEC_Q == 0 ? "" : "." + Api.Replicate("0", Globals.N_DEC_Q)), DateTimeFormatInfo.InvariantInfo);
+            return q.ToString("#######0" + (Globals.N_DEC_Q == 0 ? "" : "." + Api.Replicate("0", Globals.N_DEC_Q)), NumberFormatInfo.InvariantInfo);
         }
         #endregion
 
@@ -27,7 +27,7 @@ namespace AlsaLia
         /// </summary>
         internal static bool checkMplace(string id_mplace, out string error)
         {
-            if (Globals.config.validation == Config.ValidationEnum.Sql)
+            if (Globals.config.validation == Config.ValidationEnum.SqlServer)
                 return DataSqlHelper.checkMplace(id_mplace, out error);
 
             if (Globals.config.validation == Config.ValidationEnum.Sqlite)
@@ -38,7 +38,7 @@ namespace AlsaLia
         }
         internal static async Task<(bool found, string? error)> checkMplaceAsync(string id_mplace)
         {
-            if (Globals.config.validation == Config.ValidationEnum.Sql)
+            if (Globals.config.validation == Config.ValidationEnum.SqlServer)
                 return await DataSqlHelper.checkMplaceAsync(id_mplace);
 
             // The SQLite check runs synchronously on the caller's thread; only the Sql path is

@@ -220,7 +220,7 @@ namespace AlsaLia
 		{
 			if (!string.IsNullOrEmpty(Id_mplace_all_lines))
 			{
-				label.Text = Stem + MercatorApi.Api.Iif_langue(Globals.langue, " - Standort ", " - Location ", " - Locatie ", " - Emplac. ") + Id_mplace_all_lines;
+				label.Text = Stem + TorlevikApi.Api.Iif_langue(Globals.langue, " - Standort ", " - Location ", " - Locatie ", " - Emplac. ") + Id_mplace_all_lines;
 			}
 			else
 			{
@@ -259,10 +259,10 @@ namespace AlsaLia
         internal static Document? createNewFromXmlFile(string stem, out string? error)
         {
 			error = null;
-            DataSet? ds = MercatorApi.Api.DataSetFromXmlFile(Path.Combine(Globals.config.dir, stem + ".mxml"));
+            DataSet? ds = TorlevikApi.Api.DataSetFromXmlFile(Path.Combine(Globals.config.dir, stem + ".mxml"));
             if (ds == null)
             {
-                error = MercatorApi.Api.LastError;
+                error = TorlevikApi.Api.LastError;
                 return null;
             }
             DataTable dt = ds.Tables[0];

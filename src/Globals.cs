@@ -21,7 +21,7 @@ namespace AlsaLia
 
 		// encapsule les globals dans la propertie config
 		internal static int N_DEC_Q => config?.N_DEC_Q ?? 0;
-        public static MercatorApi.ApiLangues langue => config?.langue ?? default(MercatorApi.ApiLangues);
+        public static TorlevikApi.ApiLangues langue => config?.langue ?? default(TorlevikApi.ApiLangues);
 		internal static string decimalChar => System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
 
 

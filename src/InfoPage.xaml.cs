@@ -11,7 +11,7 @@ namespace AlsaLia
             this.page = page;
             InitializeComponent();
 
-            MercatorTunnel.PlatformMaui.Api.SetUseSafeArea(this);
+            TorlevikTunnel.PlatformMaui.Api.SetUseSafeArea(this);
 			// AppVersion is set in MainActivity.OnCreate; before that the label shows only "V. ".
 			lblVersion.Text = "V. " + Globals.AppVersion;
 			

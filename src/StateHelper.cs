@@ -1,4 +1,4 @@
-using MercatorTunnel.PlatformMaui;
+using TorlevikTunnel.PlatformMaui;
 using System.Data;
 using static AlsaLia.TabbedPage1;
 
@@ -94,7 +94,7 @@ static class StateHelper
         String fileName = Path.Combine(Api.DefaultDirectory, "MercatorPda.state");
         if (File.Exists(fileName))
         {
-            DataSet? ds = MercatorApi.Api.DataSetFromXmlFile(fileName);
+            DataSet? ds = TorlevikApi.Api.DataSetFromXmlFile(fileName);
             if (ds != null)
             {
                 // Older state files may lack the mplace columns, so they are checked before

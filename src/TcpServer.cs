@@ -99,7 +99,7 @@ namespace AlsaLia
             {
                 try
                 {
-                    using (StreamWriter sw = new StreamWriter(System.IO.Path.Combine(PlatformMaui.Api.DefaultDirectory, "TorlevikPda.cfg"), false, System.Text.Encoding.UTF8))
+                    using (StreamWriter sw = new StreamWriter(System.IO.Path.Combine(TorlevikTunnel.PlatformMaui.Api.DefaultDirectory, "TorlevikPda.cfg"), false, System.Text.Encoding.UTF8))
                     {
                         sw.WriteLine(text.Substring(11));
                     }
