@@ -101,11 +101,7 @@ namespace AlsaLia
             txtCode.Text = code ?? txtCode.Text;
             txtMplaceAfter.Text = mplaceAfter ?? txtMplaceAfter.Text;
             txtQ.Text = q ?? txtQ.Text;
-            if (document != null)
-            {
-                currentDocument = document;
-                refreshList();
-            }
+            if (document != null) showDocument(document);
         }
         #endregion
 
