@@ -77,4 +77,15 @@ public class MainPageTests
         Assert.Equal("M2", Lines.Single().Row["id_mplace2"]);
         Find<Entry>("txtMplaceAfter").Text = "";
     }
+
+    [Fact]
+    public void New_and_Open_are_refused_while_the_config_is_not_valid()
+    {
+        _ = AppWindow;
+        File.Delete(Path.Combine(TorlevikTunnel.PlatformMaui.Api.DefaultDirectory, "TorlevikPda.cfg"));
+        Globals.config = Config.Read();
+        Press(MainPage.CurrentPage, "New");
+        Press(MainPage.CurrentPage, "Open");
+        Assert.Empty(MainPage.Navigation.ModalStack);
+    }
 }
