@@ -100,12 +100,11 @@ namespace AlsaLia
 		}
 
 		/// <summary>
-		/// Rows.Remove detaches the row outright, so unlike RemoveAll it leaves no Deleted state
-		/// for IsModified or saveState to see.
+		/// Deletes the row as RemoveAll does, so IsModified and saveState see its Deleted state.
 		/// </summary>
 		internal void Remove(object dataRow)
 		{
-			dt.Rows.Remove((DataRow)dataRow);
+			((DataRow)dataRow).Delete();
 		}
 
 		internal void RemoveAll()

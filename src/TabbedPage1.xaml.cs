@@ -25,7 +25,7 @@ namespace AlsaLia
             Globals.config = Config.Read();
             Globals.tcpServer.Start();
             txtQ.Text = Globals.config.qDef.ToString();
-            showStatus();
+            DataSqlite.state = Microsoft.Maui.Storage.Preferences.Get("sqliteState", "");
         }
 
         public enum DataType { Doc, Serial }
@@ -150,9 +150,10 @@ namespace AlsaLia
         async void configChanged(EventArgs e)
         {
             Dispatcher.Dispatch(showStatus);
-            string name = Globals.config?.validation == Config.ValidationEnum.SqlServer && string.IsNullOrEmpty(Globals.config.error)
-                ? await DataSqlHelper.ServerNameAsync(Globals.config.connectionToSqlServer) : "";
-            Dispatcher.Dispatch(() => lblSqlServer.Text = "SQL Server : " + name);
+            if (Globals.config?.validation != Config.ValidationEnum.SqlServer || !string.IsNullOrEmpty(Globals.config.error)) return;
+            // Config.Read leaves " | " at the end of sqlServer for the server's own name.
+            Globals.config.sqlServer += await DataSqlHelper.ServerNameAsync(Globals.config.connectionToSqlServer);
+            Dispatcher.Dispatch(showStatus);
         }
 
         void StatusPage_Appearing(object sender, EventArgs e) => showStatus();

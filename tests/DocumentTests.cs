@@ -1,3 +1,4 @@
+using System.Data;
 using static AlsaLia.Tests.TestApp;
 
 namespace AlsaLia.Tests;
@@ -32,6 +33,19 @@ public class DocumentTests
 
         Assert.Null(Document.createNewFromXmlFile("never-saved", out error));
         Assert.NotNull(error);
+    }
+
+    [Fact]
+    public void A_removed_line_makes_a_saved_document_modified_and_leaves_its_file_once_saved()
+    {
+        UseConfig(Config.ValidationEnum.NoValidation);
+        Assert.Null(TwoLineDocument("removed").Save());
+        Document opened = Document.createNewFromXmlFile("removed", out _);
+
+        opened.Remove(opened.dt.Rows[0]);
+        Assert.True(opened.IsModified());
+        Assert.Null(opened.Save());
+        Assert.Equal(["222"], Document.createNewFromXmlFile("removed", out _).dt.Rows.Cast<DataRow>().Select(r => r["cle"]));
     }
 
     [Fact]

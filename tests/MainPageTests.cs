@@ -64,6 +64,28 @@ public class MainPageTests
     }
 
     [Fact]
+    public void The_New_dialog_stays_open_on_a_location_that_is_not_in_MPLACE()
+    {
+        UseConfig(Config.ValidationEnum.Sqlite, mplace: true);
+        MakeCatalog([], "M1");
+        Press(MainPage.CurrentPage, "Save");
+        Press(MainPage.CurrentPage, "New");
+        Choose(Dialog(), "Doc");
+        Page askName = Dialog();
+        Entry[] entries = Descendants(askName).OfType<Entry>().ToArray();
+        entries[0].Text = "nowhere";
+        entries[1].Text = "M9";
+        Press(askName, "OK");
+        WaitFor(() => Descendants(askName).OfType<Button>().First(b => b.Text == "OK").IsEnabled);
+        Assert.Same(askName, Dialog());
+
+        entries[1].Text = "M1";
+        Press(askName, "OK");
+        Choose(Dialog(), "NoInput");
+        WaitFor(() => MainPage.LblStem.Text == "nowhere - Location M1");
+    }
+
+    [Fact]
     public void A_new_document_with_a_location_gives_it_to_every_line()
     {
         UseConfig(Config.ValidationEnum.Sqlite, mplace: true);
