@@ -68,10 +68,7 @@ public class MainPageTests
     {
         UseConfig(Config.ValidationEnum.Sqlite, mplace: true);
         MakeCatalog([], "M1");
-        Press(MainPage.CurrentPage, "Save");
-        Press(MainPage.CurrentPage, "New");
-        Choose(Dialog(), "Doc");
-        Page askName = Dialog();
+        Page askName = AskNewDocumentName();
         Entry[] entries = Descendants(askName).OfType<Entry>().ToArray();
         entries[0].Text = "nowhere";
         entries[1].Text = "M9";

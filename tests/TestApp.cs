@@ -129,16 +129,23 @@ static class TestApp
     }
 
     /// <summary>
-    /// A new document made through the main page's New button and its dialogs, once the open one
-    /// is saved (the question whether to save it would never be answered here).
+    /// The name dialog of a new document of the given type, reached through the main page's New
+    /// button once the open document is saved (the question whether to save it would never be
+    /// answered here).
     /// </summary>
-    public static void NewDocument(string name, string type = "Doc", string mplaceType = null, string mplace = null)
+    public static Page AskNewDocumentName(string type = "Doc")
     {
         Directory.CreateDirectory(Globals.config.dir);
         Press(MainPage.CurrentPage, "Save");
         Press(MainPage.CurrentPage, "New");
         Choose(Dialog(), type);
-        Page askName = Dialog();
+        return Dialog();
+    }
+
+    /// <summary>A new document made through the main page's New button and its dialogs.</summary>
+    public static void NewDocument(string name, string type = "Doc", string mplaceType = null, string mplace = null)
+    {
+        Page askName = AskNewDocumentName(type);
         Entry[] entries = Descendants(askName).OfType<Entry>().ToArray();
         entries[0].Text = name;
         if (mplace != null) entries[1].Text = mplace;
