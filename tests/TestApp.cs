@@ -54,7 +54,7 @@ static class TestApp
     }
 
     /// <summary>A config as Config.Read would give it, set behind the licence check.</summary>
-    public static Config UseConfig(Config.ValidationEnum validation, bool mplace = false)
+    public static Config UseConfig(Config.ValidationEnum validation, bool mplace = false, string connection = "server=127.0.0.1,1;database=db;Connect Timeout=1")
     {
         _ = AppWindow;
         Globals.Mplace = mplace;
@@ -65,7 +65,7 @@ static class TestApp
             showIdInList = true,
             showModelInList = true,
             appl = "MFACT",
-            connectionToSqlServer = "server=127.0.0.1,1;database=db;Connect Timeout=1",
+            connectionToSqlServer = connection,
         };
         return Globals.config;
     }
