@@ -171,14 +171,14 @@ namespace SqlServerStandIn
                 case 0x6A: case 0x6C:
                     at += 3;
                     return (type, m[at - 3], m[at - 1]);
-                case 0x26: case 0x68: case 0x6D:
+                case 0x26:
                     return (type, m[at++], 0);
                 default:
                     throw new TSqlException($"Type 0x{type:X2} is not served.");
             }
         }
 
-        /// <summary>A value as a string, long, double, decimal or null.</summary>
+        /// <summary>A value as a string, long, decimal or null.</summary>
         static object ReadValue(byte[] m, ref int at, (byte type, int length, byte scale) t)
         {
             byte[] bytes;
@@ -211,7 +211,6 @@ namespace SqlServerStandIn
             return t.type switch
             {
                 0x6A or 0x6C => (object)new decimal(BitConverter.ToInt32(bytes, 1), BitConverter.ToInt32(bytes, 5), BitConverter.ToInt32(bytes, 9), bytes[0] == 0, t.scale),
-                0x6D => size == 4 ? BitConverter.ToSingle(bytes) : BitConverter.ToDouble(bytes),
                 _ => size switch { 1 => bytes[0], 2 => BitConverter.ToInt16(bytes), 4 => BitConverter.ToInt32(bytes), _ => BitConverter.ToInt64(bytes) },
             };
         }
@@ -237,19 +236,15 @@ namespace SqlServerStandIn
             Match m = Regex.Match(declared.ToLowerInvariant(), @"^(\w+)\s*(?:\(\s*(\d+)\s*(?:,\s*(\d+)\s*)?\))?");
             string type = m.Groups[1].Value;
             int length = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
-            int width = type.StartsWith('n') ? 2 : 1;
             switch (type)
             {
-                case "char": case "varchar": case "nchar": case "nvarchar":
-                    int max = length > 0 ? length * width : type.EndsWith("varchar") ? 0xFFFF : width;
-                    byte code = type switch { "char" => 0xAF, "varchar" => 0xA7, "nchar" => 0xEF, _ => 0xE7 };
-                    return new byte[] { code, (byte)max, (byte)(max >> 8) }.Concat(collation).ToArray();
+                case "char": case "varchar":
+                    int max = length > 0 ? length : type == "varchar" ? 0xFFFF : 1;
+                    return new byte[] { (byte)(type == "char" ? 0xAF : 0xA7), (byte)max, (byte)(max >> 8) }.Concat(collation).ToArray();
                 case "decimal": case "numeric":
                     return new byte[] { 0x6A, 17, (byte)(length > 0 ? length : 18), byte.Parse(m.Groups[3].Success ? m.Groups[3].Value : "0") };
-                case "int": return new byte[] { 0x26, 4 };
-                case "bigint": case "integer": return new byte[] { 0x26, 8 };
-                case "float": case "real": return new byte[] { 0x6D, 8 };
-                default: return new byte[] { 0xE7, 0x40, 0x1F }.Concat(collation).ToArray();
+                default: // nvarchar(4000): SQLite gives the text the column's affinity
+                    return new byte[] { 0xE7, 0x40, 0x1F }.Concat(collation).ToArray();
             }
         }
 
