@@ -212,7 +212,7 @@ namespace SqlServerStandIn
             db.RunInTransaction(() =>
             {
                 foreach (object[] row in rows)
-                    Execute(sql, row.Select((value, i) => ("@p" + i, value)).ToDictionary(p => p.Item1, p => p.value));
+                    Execute(sql, row.Select((value, i) => (name: "@p" + i, value)).ToDictionary(p => p.name, p => p.value));
             });
         }
     }

@@ -15,6 +15,8 @@ namespace SqlServerStandIn
         /// <summary>SQL_Latin1_General_CP1_CI_AS: char and varchar travel in code page 1252.</summary>
         internal static readonly byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         const string collationName = "SQL_Latin1_General_CP1_CI_AS";
+        /// <summary>The TYPE_INFO of nvarchar(4000).</summary>
+        internal static readonly byte[] nvarchar = new byte[] { 0xE7, 0x40, 0x1F }.Concat(collation).ToArray();
         static readonly Encoding cp1252 = CodePagesEncodingProvider.Instance.GetEncoding(1252);
         readonly string file;
         readonly TcpListener listener;
@@ -151,13 +153,21 @@ namespace SqlServerStandIn
             Dictionary<string, object> parameters = new Dictionary<string, object>();
             for (int index = 0; at < message.Length; index++)
             {
-                string name = Encoding.Unicode.GetString(message, at + 1, 2 * message[at]);
-                at += 2 + 2 * message[at];
+                string name = ReadBVarChar(message, ref at);
+                at++; // status
                 object value = ReadValue(message, ref at, ReadType(message, ref at));
                 if (index == 0) statement = (string)value;
                 else if (index > 1) parameters[name] = value;
             }
             return (statement, parameters);
+        }
+
+        /// <summary>A name: its length in characters, then UTF-16.</summary>
+        static string ReadBVarChar(byte[] m, ref int at)
+        {
+            int length = 2 * m[at];
+            at += 1 + length;
+            return Encoding.Unicode.GetString(m, at - length, length);
         }
 
         static (byte type, int length, byte scale) ReadType(byte[] m, ref int at)
@@ -222,11 +232,12 @@ namespace SqlServerStandIn
         static void BulkCopyStart(Tokens answer, TSqlRunner runner, string table)
         {
             List<(string name, string type)> columns = runner.Columns(table);
+            List<byte[]> types = columns.Select(c => DeclaredType(c.type)).ToList();
             answer.Results(new List<Result> { new Result { Names = { "" }, Rows = { new object[] { 0 } } } }, more: true);
-            answer.Columns(columns.Select(c => c.name).ToList(), columns.Select(c => DeclaredType(c.type)).ToList()).Done(0x01, 0xC1, 0);
+            answer.Columns(columns.Select(c => c.name).ToList(), types).Done(0x01, 0xC1, 0);
             Result collations = new Result { Names = { "colid", "name", "tds_collation", "collation_name" } };
             for (int i = 0; i < columns.Count; i++)
-                collations.Rows.Add(new object[] { i + 1, columns[i].name, null, DeclaredType(columns[i].type).Length > 5 ? collationName : null });
+                collations.Rows.Add(new object[] { i + 1, columns[i].name, null, types[i].Length > 5 ? collationName : null });
             answer.Results(new List<Result> { collations, new Result { Names = { "name", "alias" } } });
         }
 
@@ -243,8 +254,8 @@ namespace SqlServerStandIn
                     return new byte[] { (byte)(type == "char" ? 0xAF : 0xA7), (byte)max, (byte)(max >> 8) }.Concat(collation).ToArray();
                 case "decimal": case "numeric":
                     return new byte[] { 0x6A, 17, (byte)(length > 0 ? length : 18), byte.Parse(m.Groups[3].Success ? m.Groups[3].Value : "0") };
-                default: // nvarchar(4000): SQLite gives the text the column's affinity
-                    return new byte[] { 0xE7, 0x40, 0x1F }.Concat(collation).ToArray();
+                default: // SQLite gives the text the column's affinity
+                    return nvarchar;
             }
         }
 
@@ -258,8 +269,7 @@ namespace SqlServerStandIn
             {
                 at += 6;
                 types.Add(ReadType(m, ref at));
-                names.Add(Encoding.Unicode.GetString(m, at + 1, 2 * m[at]));
-                at += 1 + 2 * m[at];
+                names.Add(ReadBVarChar(m, ref at));
             }
             List<object[]> rows = new List<object[]>();
             while (m[at++] == 0xD1)
@@ -326,7 +336,7 @@ namespace SqlServerStandIn
                 List<byte[]> types = Enumerable.Range(0, result.Names.Count).Select(i =>
                 {
                     object[] values = result.Rows.Select(r => r[i]).Where(v => v != null).ToArray();
-                    return values.Any(v => v is string) || values.Length == 0 ? new byte[] { 0xE7, 0x40, 0x1F }.Concat(TdsServer.collation).ToArray()
+                    return values.Any(v => v is string) || values.Length == 0 ? TdsServer.nvarchar
                         : values.Any(v => v is double) ? new byte[] { 0x6D, 8 }
                         : values.Any(v => v is long) ? new byte[] { 0x26, 8 } : new byte[] { 0x26, 4 };
                 }).ToList();
