@@ -39,7 +39,7 @@ namespace AlsaLia {
                 CanCascade = true,
                 Setters = {
                     new Setter{ Property = Button.FontSizeProperty, Value = iifPlatform<int>(16, 18)},
-                    new Setter{ Property = Button.FontAttributesProperty, Value = iifPlatform<int>((int)FontAttributes.None, (int)FontAttributes.Bold)},
+                    new Setter{ Property = Button.FontAttributesProperty, Value = iifPlatform<FontAttributes>(FontAttributes.None, FontAttributes.Bold)},
                     new Setter{ Property = Button.CornerRadiusProperty, Value = iifPlatform<int>(0, 6)},
                     new Setter{ Property = Button.BorderWidthProperty, Value = 0},
                     new Setter{ Property = Button.BackgroundColorProperty, Value = iifPlatform<Color>(buttonColor, Colors.Transparent)},
@@ -124,7 +124,7 @@ namespace AlsaLia {
                 ApplyToDerivedTypes = true,
                 CanCascade = true,
                 Setters = {
-                    new Setter{ Property = ActivityIndicator.ColorProperty, Value = iifPlatform<Color>(Color.FromRgba(0, 0, 0, 0), Color.FromRgba(0, 122, 0, 255))}
+                    new Setter{ Property = ActivityIndicator.ColorProperty, Value = iifPlatform<Color>(null, Color.FromRgba(0, 122, 0, 255))}
                 }
             });
             return resources;

@@ -72,9 +72,9 @@ namespace AlsaLia
                 Margin = new Microsoft.Maui.Thickness(0, 10, 5, 0),
                 HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.End
             };
-            // The button is disabled at once so a second tap cannot call SetResult twice, which
-            // would throw on the TaskCompletionSource. It is turned back on after every error that
-            // keeps the dialog open.
+            // The button is disabled at once so a second tap, or Cancel, cannot pop the modal or
+            // call SetResult twice, which would throw on the TaskCompletionSource. It is turned
+            // back on after every error that keeps the dialog open.
             btnOk.Clicked += async (s, e) =>
             {
                 btnOk.IsEnabled = false;
@@ -130,7 +130,8 @@ namespace AlsaLia
             };
             btnCancel.Clicked += async (s, e) =>
             {
-                btnCancel.IsEnabled = false;
+                if (!btnOk.IsEnabled) return;
+                btnCancel.IsEnabled = btnOk.IsEnabled = false;
                 await page.Navigation.PopModalAsync();
                 tcs.SetResult(null);
             };
@@ -234,8 +235,12 @@ namespace AlsaLia
             };
 
             // quand l'utilisateur sélectionne un item
+            // The list is disabled at once so a second tap, or Cancel, cannot pop the modal or
+            // call SetResult twice.
             list.ItemTapped += async (s, e) =>
             {
+                if (!list.IsEnabled) return;
+                list.IsEnabled = false;
                 await page.Navigation.PopModalAsync();
                 tcs.SetResult(e.Item);
             };
@@ -250,7 +255,8 @@ namespace AlsaLia
             };
             btnCancel.Clicked += async (s, e) =>
             {
-                btnCancel.IsEnabled = false;
+                if (!list.IsEnabled) return;
+                btnCancel.IsEnabled = list.IsEnabled = false;
                 await page.Navigation.PopModalAsync();
                 tcs.SetResult(null);
             };

@@ -52,17 +52,17 @@ static class StateHelper
             foreach (DataRow dr in currentDocument.dt.Rows)
             {
                 DataRow dr2 = ds.Tables[1].NewRow();
-                // Deleted rows cannot be read, so the state is recorded in a deleted column and
-                // the row is restored to read its values.
+                // Deleted rows have no current values, so the state is recorded in a deleted column
+                // and their original values are copied; the live document keeps its deletion.
                 dr2["deleted"] = dr.RowState == DataRowState.Deleted;
+                DataRowVersion version = DataRowVersion.Default;
                 if (Convert.ToBoolean(dr2["deleted"]))
                 {
-                    // This undoes the deletion on the live document as well, not just in the copy.
-                    dr.RejectChanges();
+                    version = DataRowVersion.Original;
                 }
                 foreach (DataColumn dc in currentDocument.dt.Columns)
                 {
-                    dr2[dc.ColumnName] = dr[dc];
+                    dr2[dc.ColumnName] = dr[dc, version];
                 }
                 ds.Tables[1].Rows.Add(dr2);
             }

@@ -57,6 +57,7 @@ public class DocumentTests
         document.dt.Rows[1].Delete();
 
         StateHelper.saveState(document.IsModified(), "B", "C", "A", "3", document.Stem, document);
+        Assert.Equal(DataRowState.Deleted, document.dt.Rows[1].RowState);
         Document restored = StateHelper.restoreState(out string before, out string code, out string after, out string q);
 
         Assert.Equal(["B", "C", "A", "3"], new[] { before, code, after, q });

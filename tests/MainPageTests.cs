@@ -98,6 +98,29 @@ public class MainPageTests
     }
 
     [Fact]
+    public void A_dialog_takes_one_answer_when_tapped_twice_or_after_Cancel()
+    {
+        UseConfig(Config.ValidationEnum.NoValidation);
+        NewDocument("first");
+        Press(MainPage.CurrentPage, "Save");
+
+        Press(MainPage.CurrentPage, "Open");
+        Page documents = Dialog();
+        Press(documents, "Cancel");
+        Choose(documents, "first");
+
+        Press(MainPage.CurrentPage, "New");
+        Page types = Dialog();
+        Choose(types, "Doc");
+        Choose(types, "Serial");
+        Page askName = Dialog();
+        Press(askName, "Cancel");
+        Press(askName, "OK");
+        WaitFor(() => MainPage.Navigation.ModalStack.Count == 0);
+        Assert.Equal("first", MainPage.LblStem.Text);
+    }
+
+    [Fact]
     public void New_and_Open_are_refused_while_the_config_is_not_valid()
     {
         _ = AppWindow;
