@@ -60,8 +60,6 @@ namespace AlsaLia
 
         bool ClientConnect(Server serv, ClientInfo new_client)
         {
-            string ip = ((System.Net.IPEndPoint)new_client.Socket.RemoteEndPoint).Address.ToString();
-
             new_client.Delimiter = "<EOF>";
             new_client.OnRead += new ConnectionRead(this.ReadData);
             new_client.OnClose += new ConnectionClosed(this.OnClose);
@@ -89,8 +87,6 @@ namespace AlsaLia
 
         void ReadData(ClientInfo ci, string text)
         {
-            string ip = ((System.Net.IPEndPoint)ci.Socket.RemoteEndPoint).Address.ToString();
-
             text = text.Replace("<EOF>", "");
 
             string? retour = null;
@@ -320,8 +316,7 @@ namespace AlsaLia
                     Globals.tabbedPage1.setActivityIndicatorSqlite(true);
 
                     // On lance le thread dans une fonction anonyme pour passer des params
-                    var threadss = new Thread(() => DataSqlite.PrepareInSeparateThread(sqliteConn, reqSql));
-                    threadss.Start();
+                    new Thread(() => DataSqlite.PrepareInSeparateThread(sqliteConn, reqSql)).Start();
 
                     retour = "OK";
                 }
