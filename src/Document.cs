@@ -64,11 +64,11 @@ namespace AlsaLia
 			// Stored with the schema so createNewFromXmlFile can read both values back from
 			// ExtendedProperties.
 			dt.ExtendedProperties["MplaceType"] = MplaceType;
-			string k = Path.Combine(Globals.config.dir, Stem + ".mxml");
+			string fileName = Path.Combine(Globals.config.dir, Stem + ".mxml");
 
 			try
 			{
-				using (var w = new StreamWriter(k, false, Encoding.UTF8))
+				using (var w = new StreamWriter(fileName, false, Encoding.UTF8))
 				{
 					dt.WriteXml(w, XmlWriteMode.WriteSchema);
 				}

@@ -181,11 +181,11 @@ namespace AlsaLia
                                 }
                                 if (ds.Tables[0].Columns.Contains("stock")) ds.Tables[0].Columns.Remove("stock");
 
-                                string s2 = "";
-                                if (ds.Tables[0].Columns.Contains("q")) s2 += ",q decimal(20,10),id char(10)";
-                                if (ds.Tables[0].Columns.Contains("id_mplace")) s2 += ",id_mplace char(10),id_mplace2 char(10),lib_mplace varchar(MAX),lib_mplace2 varchar(MAX),id_depot char(10),id_depot2 char(10)";
+                                string moreColumns = "";
+                                if (ds.Tables[0].Columns.Contains("q")) moreColumns += ",q decimal(20,10),id char(10)";
+                                if (ds.Tables[0].Columns.Contains("id_mplace")) moreColumns += ",id_mplace char(10),id_mplace2 char(10),lib_mplace varchar(MAX),lib_mplace2 varchar(MAX),id_depot char(10),id_depot2 char(10)";
 
-                                string sql = string.Format("CREATE TABLE {0} (cle varchar(MAX){1})", sTab, s2);
+                                string sql = string.Format("CREATE TABLE {0} (cle varchar(MAX){1})", sTab, moreColumns);
                                 conn.Open();
                                 using (Microsoft.Data.SqlClient.SqlCommand cmd = new Microsoft.Data.SqlClient.SqlCommand(sql, conn))
                                 {
