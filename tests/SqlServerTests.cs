@@ -4,7 +4,7 @@ using static AlsaLia.Tests.TestApp;
 
 namespace AlsaLia.Tests;
 
-/// <summary>The SQL Server jobs, run against the stand-in.</summary>
+/// <summary>The commands and checks that reach SQL Server, run against the stand-in.</summary>
 public class SqlServerTests
 {
     /// <summary>
